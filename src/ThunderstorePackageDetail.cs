@@ -1,0 +1,33 @@
+using Newtonsoft.Json;
+using System.Collections.Generic;
+
+namespace HardAntiCheat
+{
+    public class ThunderstorePackageDetail
+    {
+        public string uuid4 { get; set; }
+        
+        [JsonProperty("namespace")]
+        public string namespace_name { get; set; }
+        
+        public string name { get; set; }
+        
+        public string full_name { get; set; }
+        
+        public string owner { get; set; }
+        
+        [JsonIgnore]
+        public string latest { get; set; }
+        
+        public bool is_deprecated { get; set; }
+
+        [JsonProperty("is_flagged")]
+        public bool is_flagged { get; set; }
+        
+        public List<string> dependencies { get; set; }
+        
+        public string date_created { get; set; }
+        
+        public string date_updated { get; set; }
+    }
+}
