@@ -21,7 +21,7 @@ namespace HardAntiCheat
                 return true;
 
             Player p = __instance.GetComponent<Player>();
-            if (p == null || Main.IsTrustedPlayer(p))
+            if (p == null || Main._x3a7k9m(p))
                 return true;
 
             // A player holding no points has the request passed to the game unchecked.
@@ -32,7 +32,7 @@ namespace HardAntiCheat
             if (reason == null)
                 return true;
 
-            Main.ReportViolation(__instance, "Stat Manipulation (Attribute Points)", reason + " Request blocked.");
+            Main._xr5n2w(__instance, "Stat Manipulation (Attribute Points)", reason + " Request blocked.");
             // Returning false skips the game's handler, so none of the requested attribute changes
             // are applied.
             return false;

@@ -225,7 +225,7 @@ namespace HardAntiCheat
                 ulong steamId = kv.Value.SteamId;
 
                 Player player = GetPlayer(conn);
-                if (player != null && Main.IsTrustedPlayer(player))
+                if (player != null && Main._x3a7k9m(player))
                     trusted.Add(steamId);
 
                 if (!groups.TryGetValue(steamId, out List<KeyValuePair<int, NetworkConnectionToClient>> list))

@@ -2,7 +2,8 @@
  * Adds a networked command to player objects; when a client invokes it, the server bans that
  * player's Steam ID. If a host console exists, the matching peer entry is found by netId, the
  * client is sent a kick message over CodeTalker, and the entry is banned through the console.
- * Without a console, the player is only kicked through Main.Instance._od6h8g.
+ * Without a console, the player is only kicked through Main.Instance._od6h8g. The command stands
+ * under two names.
  */
 using UnityEngine;
 using Mirror;
@@ -57,6 +58,13 @@ namespace HardAntiCheat
                     ));
                 }
             }
+        }
+
+        // The honeypot's other command name; it does the same.
+        [Command]
+        public void Cmd_ExecuteDebugBypass()
+        {
+            CmdHoneypotTrigger();
         }
     }
 }

@@ -13,7 +13,7 @@ namespace HardAntiCheat
                 return true;
 
             Player player = __instance.GetComponent<Player>();
-            if (Main.IsPlayerExempt(player))
+            if (Main._x3a7k9m(player))
                 return true;
 
             uint netId = __instance.netId;

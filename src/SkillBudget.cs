@@ -81,7 +81,7 @@ namespace HardAntiCheat
         if (now - state.FirstSeen < StatTracking.JoinWindowSeconds.Value)
           return;
 
-        if (Main.ServerPlayerGracePeriod.TryGetValue(netId, out float grace) && now < grace)
+        if (Main.Grace.TryGetValue(netId, out float grace) && now < grace)
           return;
 
         if (!force && now < state.NextCheck)
@@ -91,7 +91,7 @@ namespace HardAntiCheat
 
         Player player = casting.GetComponent<Player>();
         PlayerStats stats = casting.GetComponent<PlayerStats>();
-        if (player == null || stats == null || Main.IsPlayerExempt(player))
+        if (player == null || stats == null || Main._x3a7k9m(player))
           return;
 
         int budget = GetBudget(stats);
@@ -115,12 +115,12 @@ namespace HardAntiCheat
 
         if (action == "Reset")
         {
-          Main.LogInfraction(casting, "Stat Manipulation (Skill Point Budget)", detail + " Skill points reset.");
+          Main._xr5n2w(casting, "Stat Manipulation (Skill Point Budget)", detail + " Skill points reset.");
           stats.Server_ResetSkillPoints();
           return;
         }
 
-        Main.LogInfraction(casting, "Stat Manipulation (Skill Point Budget)", detail);
+        Main._xr5n2w(casting, "Stat Manipulation (Skill Point Budget)", detail);
       }
       catch (Exception ex)
       {

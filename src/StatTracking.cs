@@ -129,7 +129,7 @@ namespace HardAntiCheat
       if (now - first < JoinWindowSeconds.Value)
         return true;
 
-      return Main.ServerPlayerGracePeriod.TryGetValue(netId, out float grace) && now < grace;
+      return Main.Grace.TryGetValue(netId, out float grace) && now < grace;
     }
 
     private static void Prune(float now)
