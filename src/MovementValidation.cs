@@ -107,7 +107,7 @@ namespace HardAntiCheat
                         string type = distMoved > Main.TeleportDistanceThreshold.Value ? "Movement Hack (Teleport)" : "Movement Hack (Speed Mismatch)";
                         Main._xr5n2w(__instance, type, $"Moved {distMoved:F1} units in {timeDelta:F2}s (Expected max: {allowedDist:F1}). Reverting position.");
 
-                        player.transform.position = lastData.Position;
+                        player.transform.position = currentPos = lastData.Position;
                     }
                 }
                 Main.Positions[netId] = new PlayerPositionData { Position = currentPos, Timestamp = Time.time };
@@ -135,6 +135,7 @@ namespace HardAntiCheat
                 {
                     Main._xr5n2w(__instance, "Movement Hack (Fly)", "Exceeded maximum height limit. Reverting.");
                     player.transform.position = airData.LastGroundedPosition;
+                    Main.Positions[netId] = new PlayerPositionData { Position = airData.LastGroundedPosition, Timestamp = Time.time };
                 }
                 else
                 {
@@ -148,6 +149,7 @@ namespace HardAntiCheat
                     if (airData.AirTime > MAX_ALLOWED_AIR_TIME)
                     {
                         player.transform.position = airData.LastGroundedPosition;
+                        Main.Positions[netId] = new PlayerPositionData { Position = airData.LastGroundedPosition, Timestamp = Time.time };
                         // Air time restarts, so the next revert needs another 10 seconds in the
                         // air.
                         airData.AirTime = 0.0f;

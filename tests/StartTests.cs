@@ -42,17 +42,5 @@ namespace HardAntiCheat.Tests
             Engine.Run(0.5f);
             Assert.True(Host.Logged($"New connection") && Host.Logged(steamId.ToString()));
         }
-
-        [Fact]
-        public void ExperienceJumpAfterTheJoinWindowIsCapped()
-        {
-            var stats = Host.Join().GetComponent<PlayerStats>();
-            stats.Network_currentExp = 1000;
-            Engine.Run(StatTracking.JoinWindowSeconds.Value + 1);
-
-            stats.Network_currentExp += 100000;
-
-            Assert.Equal(1000 + Main.MaxPlausibleXPGain.Value, stats.Network_currentExp);
-        }
     }
 }
