@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using BepInEx;
@@ -12,8 +13,10 @@ using CodeTalker.Packets;
 using HarmonyLib;
 using Mirror;
 using Nessie.ATLYSS.EasySettings;
+using Newtonsoft.Json;
 using Steamworks;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace HardAntiCheat
 {
@@ -110,6 +113,7 @@ namespace HardAntiCheat
     public static ConfigEntry<string> RequiredMods;
     public static ConfigEntry<float> VerificationTimeoutSeconds;
     public static ConfigEntry<bool> EnableThunderstoreWhitelist;
+    public static ConfigEntry<string> ThunderstoreUrl;
 
     // 10. Punishment
     public static ConfigEntry<int> InfractionsBeforePunishment;
@@ -143,6 +147,10 @@ namespace HardAntiCheat
 
     private static readonly Dictionary<ulong, int> Infractions = new Dictionary<ulong, int>();
 
+    // The mod-store packages matched so far, keyed by plug-in GUID, kept in a JSON file beside the .cfg file.
+    public static Dictionary<string, ThunderstoreModCache> StoreCache = new Dictionary<string, ThunderstoreModCache>();
+    private static string StoreCachePath;
+
     private static IDictionary[] NetIdState => new IDictionary[]
     {
       Grace, InitialSpd, Positions, MoveStats, MoveTimer, Stats, XpHist, XpTotal, Cooldowns, SelfRevive, Air, SpeedCd,
@@ -157,6 +165,16 @@ namespace HardAntiCheat
       BindConfig(Config);
       StatTracking.BindConfig(Config);
       ConnectionLimiter.BindConfig(Config);
+      StoreCachePath = Path.Combine(Path.GetDirectoryName(Config.ConfigFilePath), ModInfo.GUID + ".thunderstore-cache.json");
+      try
+      {
+        if (File.Exists(StoreCachePath))
+          StoreCache = JsonConvert.DeserializeObject<Dictionary<string, ThunderstoreModCache>>(File.ReadAllText(StoreCachePath)) ?? StoreCache;
+      }
+      catch (Exception ex) when (ex is IOException || ex is JsonException)
+      {
+        Log.LogWarning($"[HAC] Could not read the mod-store cache {StoreCachePath}, starting empty: {ex.Message}");
+      }
 
       var harmony = new Harmony(ModInfo.GUID);
       harmony.PatchAll(typeof(Main).Assembly);
@@ -247,6 +265,8 @@ namespace HardAntiCheat
         "A player whose client has not answered the mod-list request in this time is kicked.");
       EnableThunderstoreWhitelist = config.Bind("9. Mod List", "Enable Thunderstore Whitelist", false,
         "Asks joining players for their mod list and checks each mod against the mod store.");
+      ThunderstoreUrl = config.Bind("9. Mod List", "Thunderstore URL", "https://thunderstore.io",
+        "Address of the mod store that the Thunderstore whitelist asks.");
 
       InfractionsBeforePunishment = config.Bind("10. Punishment", "Infractions Before Punishment", 5,
         new ConfigDescription("Infractions a player may collect before the punishment below is applied.",
@@ -402,10 +422,19 @@ namespace HardAntiCheat
         Log.LogWarning($"[HAC] Ignored a mod list from {steamId} that answers no open request.");
         return;
       }
-      Pending.Remove(steamId);
       Nonces.Remove(steamId);
 
       string problem = FindModProblem(guids, names);
+      if (problem == null && EnableThunderstoreWhitelist.Value)
+        Instance.StartCoroutine(Instance.CheckModStore(player, steamId, guids, names));
+      else
+        FinishVerification(player, steamId, problem);
+    }
+
+    // Ends a player's verification: kicks for the problem found, or marks the player verified.
+    private static void FinishVerification(Player player, ulong steamId, string problem)
+    {
+      Pending.Remove(steamId);
       if (problem != null)
       {
         Instance.StartCoroutine(Instance._od6h8g(player, problem));
@@ -414,6 +443,67 @@ namespace HardAntiCheat
       Verified.Add(steamId);
       Log.LogInfo($"[HAC] {player._nickname} ({steamId}) passed mod verification.");
     }
+
+    // Looks each mod up on the mod store while the player stays pending, then verifies the player or
+    // kicks naming the first mod that is unlisted, deprecated or flagged. A mod already cached uses its
+    // cached package, asked again by its uuid once a day; any other is searched for by name. A lookup
+    // that fails lets its mod pass, so a store that is down kicks nobody.
+    private IEnumerator CheckModStore(Player player, ulong steamId, List<string> guids, List<string> names)
+    {
+      string problem = null;
+      for (int i = 0; i < guids.Count && problem == null; i++)
+      {
+        StoreCache.TryGetValue(guids[i], out ThunderstoreModCache entry);
+        if (entry == null || DateTime.UtcNow - entry.LastVerified > TimeSpan.FromDays(1))
+        {
+          string url = ThunderstoreUrl.Value.TrimEnd('/') + "/api/v1/package/" +
+            (entry == null ? "?search=" + Uri.EscapeDataString(names[i]) : entry.ThunderstoreUUID + "/");
+          using (UnityWebRequest request = UnityWebRequest.Get(url))
+          {
+            yield return request.SendWebRequest();
+            try
+            {
+              if (request.result != UnityWebRequest.Result.Success)
+                throw new IOException(request.error);
+              if (entry == null)
+              {
+                string key = Simplify(names[i]);
+                ThunderstorePackageV1 package = (JsonConvert.DeserializeObject<ThunderstoreSearchResponse>(request.downloadHandler.text)?.results
+                  ?? throw new JsonException("The answer holds no results.")).FirstOrDefault(p => Simplify(p.name) == key);
+                if (package != null)
+                  entry = StoreCache[guids[i]] = new ThunderstoreModCache { BepInExGUID = guids[i], ThunderstoreUUID = package.uuid4,
+                    Namespace = package.namespace_name, Name = package.name, IsDeprecated = package.is_deprecated,
+                    IsFlagged = package.is_flagged, FirstSeen = DateTime.UtcNow, LastVerified = DateTime.UtcNow };
+              }
+              else
+              {
+                var detail = JsonConvert.DeserializeObject<ThunderstorePackageDetail>(request.downloadHandler.text)
+                  ?? throw new JsonException("The answer is empty.");
+                entry.IsDeprecated = detail.is_deprecated;
+                entry.IsFlagged = detail.is_flagged;
+                entry.LastVerified = DateTime.UtcNow;
+              }
+            }
+            catch (Exception ex) when (ex is IOException || ex is JsonException)
+            {
+              Log.LogWarning($"[HAC] Mod-store lookup of {names[i]} ({guids[i]}) failed, letting it pass: {ex.Message}");
+              continue;
+            }
+            if (entry != null)
+              File.WriteAllText(StoreCachePath, JsonConvert.SerializeObject(StoreCache, Formatting.Indented));
+          }
+        }
+        problem = entry == null ? "not on Thunderstore" : entry.IsDeprecated ? "deprecated on Thunderstore" : entry.IsFlagged ? "flagged on Thunderstore" : null;
+        if (problem != null)
+          problem = $"Mod {problem}: {names[i]} ({guids[i]}).";
+      }
+      // Left, or left and joined again, while the lookups ran: nothing to do.
+      if (Pending.TryGetValue(steamId, out Player open) && open == player)
+        FinishVerification(player, steamId, problem);
+    }
+
+    // A mod's name as the store's package names are compared with it: case, spaces and underscores aside.
+    private static string Simplify(string name) => name.Replace(" ", "").Replace("_", "").ToLowerInvariant();
 
     // The first mod that breaks the blacklist, the whitelist or the required mods, as a kick reason.
     private static string FindModProblem(List<string> guids, List<string> names)
