@@ -5,6 +5,8 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
+using CodeTalker.Networking;
+using CodeTalker.Packets;
 using HardAntiCheat;
 using Mirror;
 using Mirror.FizzySteam;
@@ -51,5 +53,10 @@ namespace HardAntiCheat.Tests
         }
 
         public static bool Logged(string part) => Log.Any(line => line.Contains(part));
+
+        // Every packet of the type that the plug-in has sent to the Steam ID, oldest first.
+        public static List<T> Sent<T>(ulong steamId) where T : BinaryPacketBase, new() =>
+            CodeTalkerNetwork.Outbox.Where(p => p.TargetSteamID == steamId && p.Signature == new T().PacketSignature)
+                .Select(p => p.Read<T>()).ToList();
     }
 }

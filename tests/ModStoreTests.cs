@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CodeTalker.Networking;
-using CodeTalker.Packets;
 using ModStoreStandIn;
 using UnityEngine;
 using Xunit;
@@ -41,10 +39,6 @@ namespace HardAntiCheat.Tests
                 }
         }
 
-        private static List<T> Sent<T>(ulong steamId) where T : BinaryPacketBase, new() =>
-            CodeTalkerNetwork.Outbox.Where(p => p.TargetSteamID == steamId && p.Signature == new T().PacketSignature)
-                .Select(p => p.Read<T>()).ToList();
-
         // A player joins and answers the mod-list request with the host's plug-in and the given mods.
         private static ulong JoinWith(params string[] mods)
         {
@@ -52,7 +46,7 @@ namespace HardAntiCheat.Tests
             Host.Join(steamId);
             CodeTalkerNetwork.Deliver(steamId, new HAC_ModListResponse
             {
-                ChallengeNonce = Sent<HAC_ModListRequest>(steamId).Single().ChallengeNonce,
+                ChallengeNonce = Host.Sent<HAC_ModListRequest>(steamId).Single().ChallengeNonce,
                 ClientModGUIDs = mods.Select(m => "test." + m.Replace(" ", "")).Prepend("com.HardAntiCheat.melvinex").ToList(),
                 ClientModNames = mods.Prepend("HardAntiCheat").ToList(),
                 ClientModVersions = mods.Select(m => "1.0.0").Prepend("2.6.0").ToList()
@@ -70,7 +64,7 @@ namespace HardAntiCheat.Tests
                 Engine.Run(0.1f);
                 Assert.Contains(first, Main.Verified);
                 Assert.False(Main.Pending.ContainsKey(first));
-                Assert.Empty(Sent<HAC_KickMessage>(first));
+                Assert.Empty(Host.Sent<HAC_KickMessage>(first));
                 Assert.Contains("/api/v1/package/?search=Better%20Maps", store.Requests);
                 Assert.Equal("u-maps", Main.StoreCache["test.BetterMaps"].ThunderstoreUUID);
                 string cache = Directory.GetFiles(BepInEx.Paths.ConfigPath, "*thunderstore*").Single();
@@ -93,7 +87,7 @@ namespace HardAntiCheat.Tests
                 {
                     ulong steamId = JoinWith(mod);
                     Engine.Run(0.1f);
-                    string kick = Sent<HAC_KickMessage>(steamId).Single().Reason;
+                    string kick = Host.Sent<HAC_KickMessage>(steamId).Single().Reason;
                     Assert.Contains(reason, kick);
                     Assert.Contains(mod, kick);
                     Assert.DoesNotContain(steamId, Main.Verified);
@@ -114,7 +108,7 @@ namespace HardAntiCheat.Tests
                 Assert.Contains("/api/v1/package/u-stale/", store.Requests);
                 Assert.True(entry.IsFlagged);
                 Assert.True(DateTime.UtcNow - entry.LastVerified < TimeSpan.FromMinutes(1));
-                Assert.Contains("flagged on Thunderstore: Stale Mod", Sent<HAC_KickMessage>(steamId).Single().Reason);
+                Assert.Contains("flagged on Thunderstore: Stale Mod", Host.Sent<HAC_KickMessage>(steamId).Single().Reason);
             });
         }
 

@@ -332,11 +332,7 @@ namespace HardAntiCheat.Tests
         private static ulong SteamOf(Player player) => ulong.Parse(player._steamID);
 
         // The last packet of the type sent to the Steam ID, or null.
-        private static T Sent<T>(ulong steamId) where T : BinaryPacketBase, new()
-        {
-            string signature = new T().PacketSignature;
-            return CodeTalkerNetwork.Outbox.LastOrDefault(p => p.TargetSteamID == steamId && p.Signature == signature)?.Read<T>();
-        }
+        private static T Sent<T>(ulong steamId) where T : BinaryPacketBase, new() => Host.Sent<T>(steamId).LastOrDefault();
 
         private static HAC_ModListResponse Response(ulong nonce, params string[] mods) => new HAC_ModListResponse
         {
