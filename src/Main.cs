@@ -451,6 +451,7 @@ namespace HardAntiCheat
     private IEnumerator CheckModStore(Player player, ulong steamId, List<string> guids, List<string> names)
     {
       string problem = null;
+      bool cacheChanged = false;
       for (int i = 0; i < guids.Count && problem == null; i++)
       {
         StoreCache.TryGetValue(guids[i], out ThunderstoreModCache entry);
@@ -489,14 +490,15 @@ namespace HardAntiCheat
               Log.LogWarning($"[HAC] Mod-store lookup of {names[i]} ({guids[i]}) failed, letting it pass: {ex.Message}");
               continue;
             }
-            if (entry != null)
-              File.WriteAllText(StoreCachePath, JsonConvert.SerializeObject(StoreCache, Formatting.Indented));
+            cacheChanged |= entry != null;
           }
         }
         problem = entry == null ? "not on Thunderstore" : entry.IsDeprecated ? "deprecated on Thunderstore" : entry.IsFlagged ? "flagged on Thunderstore" : null;
         if (problem != null)
           problem = $"Mod {problem}: {names[i]} ({guids[i]}).";
       }
+      if (cacheChanged)
+        File.WriteAllText(StoreCachePath, JsonConvert.SerializeObject(StoreCache, Formatting.Indented));
       // Left, or left and joined again, while the lookups ran: nothing to do.
       if (Pending.TryGetValue(steamId, out Player open) && open == player)
         FinishVerification(player, steamId, problem);
