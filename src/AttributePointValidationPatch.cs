@@ -24,10 +24,6 @@ namespace HardAntiCheat
             if (p == null || Main._x3a7k9m(p))
                 return true;
 
-            // A player holding no points has the request passed to the game unchecked.
-            if (__instance._currentAttributePoints <= 0)
-                return true;
-
             string reason = FindProblem(__instance, _attributeValues, _pointsSpent);
             if (reason == null)
                 return true;

@@ -244,7 +244,7 @@ namespace HardAntiCheat
       AirborneHackDetectionCooldown = config.Bind("6. Airborne", "Airborne Hack Detection Cooldown (Seconds)", 5f,
         "After an air time report, the next one waits this long. Players are still sent back to the ground.");
       JumpThreshold = config.Bind("6. Airborne", "Jump Threshold", 1000,
-        "Jumps the server counts for a player before it refuses further jumps.");
+        "Jumps the server counts for a player between landings before it refuses further jumps.");
 
       EnableReviveChecks = config.Bind("8. Revive", "Enable Revive Checks", true,
         "Refuses self-revives, and replenishes while dead that no tear use paid for.");

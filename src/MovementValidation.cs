@@ -123,6 +123,7 @@ namespace HardAntiCheat
                 {
                     airData.AirTime = 0.0f;
                     airData.LastGroundedPosition = currentPos;
+                    airData.ServerSideJumpCount = 0;
                 }
                 else
                 {
@@ -187,7 +188,7 @@ namespace HardAntiCheat
             PlayerAirborneData data = Main.Air[netId];
 
             // A jump is counted only when it is allowed. Once the count reaches JumpThreshold,
-            // Init_Jump is skipped; the count only rises here.
+            // Init_Jump is skipped until the movement check sees the player on the ground again.
             if (data.ServerSideJumpCount < Main.JumpThreshold.Value)
             {
                 data.ServerSideJumpCount++;

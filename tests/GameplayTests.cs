@@ -117,6 +117,9 @@ namespace HardAntiCheat.Tests
             stats.Cmd_ApplyAttributePoints(new[] { 3, 2, 1, 1 }, new[] { 2, 1, 0, 0 });
             Assert.Equal(new[] { 3, 2, 1, 1 }, Values());
             Assert.Equal(0, stats._currentAttributePoints);
+
+            stats.Cmd_ApplyAttributePoints(new[] { 4, 2, 1, 1 }, new[] { 1, 0, 0, 0 }); // spends 1 of 0
+            Assert.Equal(new[] { 3, 2, 1, 1 }, Values());
         }
 
         // Three players past the join window, each over budget under another action. A report
@@ -282,6 +285,8 @@ namespace HardAntiCheat.Tests
                 }
 
                 Assert.Equal(new[] { move._jumpPower, move._jumpPower, 0f }, new[] { Jump(), Jump(), Jump() });
+                Engine.Run(3.1f); // past the spawn grace, on the ground
+                Assert.Equal(move._jumpPower, Jump());
             }
             finally
             {
