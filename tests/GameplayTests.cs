@@ -6,7 +6,7 @@ using Xunit;
 
 namespace HardAntiCheat.Tests
 {
-    // J2-J11: what a remote player's client asks the host to do, through the stand-in game's own
+    // What a remote player's client asks the host to do, through the stand-in game's own
     // commands, setters and player loop. Each test takes fresh players.
     public class GameplayTests
     {

@@ -14,8 +14,8 @@ using Xunit;
 
 namespace HardAntiCheat.Tests
 {
-    // J12-J14 and J16-J21: the honeypot, the spawn screening, the mod-list handshake, the connection
-    // limits, the network lifecycle, infraction punishment and the settings tab.
+    // The honeypot, the spawn screening, the mod-list handshake, the connection limits, the network
+    // lifecycle, infraction punishment and the settings tab.
     public class NetworkTests
     {
         private const string PluginGuid = "com.HardAntiCheat.melvinex";
