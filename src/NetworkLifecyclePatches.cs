@@ -13,15 +13,15 @@ namespace HardAntiCheat
     [HarmonyPatch]
     public static class NetworkLifecyclePatches
     {
-        private static bool serverListenersRegistered;
+        private static bool hostVerified;
 
         [HarmonyPostfix, HarmonyPatch(typeof(AtlyssNetworkManager), nameof(AtlyssNetworkManager.OnStartServer))]
         public static void OnStartServer_Postfix()
         {
             Main.Log.LogInfo("Server started. Behavioral checks active.");
-            if ((Main.EnableModBlacklist.Value || Main.EnableModWhitelist.Value || Main.EnableRequiredMods.Value || Main.EnableThunderstoreWhitelist.Value) && !serverListenersRegistered)
+            if ((Main.EnableModBlacklist.Value || Main.EnableModWhitelist.Value || Main.EnableRequiredMods.Value || Main.EnableThunderstoreWhitelist.Value) && !hostVerified)
             {
-                serverListenersRegistered = true;
+                hostVerified = true;
                 CSteamID steamId = SteamUser.GetSteamID();
                 // An ID that fails IsValid is not added.
                 if (steamId.IsValid()) Main.Verified.Add(steamId.m_SteamID);
@@ -31,7 +31,7 @@ namespace HardAntiCheat
         [HarmonyPostfix, HarmonyPatch(typeof(AtlyssNetworkManager), nameof(AtlyssNetworkManager.OnStopClient))]
         public static void OnStopClient_Postfix()
         {
-            serverListenersRegistered = false;
+            hostVerified = false;
             Main.Verified.Clear();
             Main.Pending.Clear();
             Main.Nonces.Clear();

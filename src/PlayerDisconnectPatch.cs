@@ -14,9 +14,9 @@ namespace HardAntiCheat
         public static void Postfix(NetworkConnectionToClient _conn)
         {
             // A missing Player gives null, which TryParse rejects, so nothing is passed on.
-            if (_conn != null && _conn.identity != null && ulong.TryParse(_conn.identity.GetComponent<Player>()?._steamID, out var s))
+            if (_conn != null && _conn.identity != null && ulong.TryParse(_conn.identity.GetComponent<Player>()?._steamID, out var steamId))
             {
-                Main._xc8v4j(_conn.identity.netId, s);
+                Main._xc8v4j(_conn.identity.netId, steamId);
             }
         }
     }

@@ -75,8 +75,7 @@ if (Main.EnableModBlacklist.Value || Main.EnableModWhitelist.Value || Main.Enabl
                     {
                         
                             Main.Log.LogInfo($"[HAC] Requesting Host ({hostSteamId}) Mod List... ");
-                        var request = new HAC_ModListRequest { TargetSteamID = hostSteamId };
-                        CodeTalkerNetwork.SendNetworkPacket(player, request);
+                        CodeTalkerNetwork.SendNetworkPacket(player, new HAC_ModListRequest { TargetSteamID = hostSteamId });
                     }
                 }
             }

@@ -61,7 +61,7 @@ namespace Nessie.ATLYSS.EasySettings
 
         public SettingsControl<float> AddSlider(ConfigEntry<float> entry) => Bound(entry, v => v, v => v);
 
-        public SettingsControl<float> AddAdvancedSlider(ConfigEntry<int> entry) => Bound(entry, v => (float)v, v => (int)Math.Round((double)v));
+        public SettingsControl<float> AddAdvancedSlider(ConfigEntry<int> entry) => Bound(entry, v => (float)v, v => (int)Math.Round(v));
 
         public SettingsDropdown AddDropdown(string label, string[] options, int index) => Add(new SettingsDropdown(label, options, index));
 
